@@ -50,7 +50,7 @@ namespace CollectorHub {
   /// </summary>
   protected override async void OnFormClosing(FormClosingEventArgs e){
    base.OnFormClosing(e);if(closed)return;
-   e.Cancel=true;closed=true;Enabled=false;
+   e.Cancel=true;closed=true;
    try{await controller.ShutdownAsync();}catch(Exception ex){controller.Log("shutdown "+ex.Message);}
    ShowWarning();Close();
   }
