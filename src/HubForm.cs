@@ -46,13 +46,14 @@ namespace CollectorHub {
   }
   protected override void OnShown(EventArgs e){Initialization=Run(controller.InitializeAsync);base.OnShown(e);}
   /// <summary>
-  /// The first close is cancelled until the shutdown has finished, then the form closes for real.
+  /// The first close is cancelled until the shutdown has finished, then the form closes for real,
+  /// posted so that it never runs inside the close that was cancelled.
   /// </summary>
   protected override async void OnFormClosing(FormClosingEventArgs e){
    base.OnFormClosing(e);if(closed)return;
    e.Cancel=true;closed=true;
    try{await controller.ShutdownAsync();}catch(Exception ex){controller.Log("shutdown "+ex.Message);}
-   ShowWarning();Close();
+   ShowWarning();BeginInvoke((Action)Close);
   }
   void ShowState(){
    updating=true;

@@ -73,8 +73,12 @@ namespace CollectorHub.Tests {
         var b = hub.Live("甲"); string collector = hub.Controller.CollectorUrl;
         hub.Evaluate(b, collector, "document.querySelector('#start-button').click();true");
         Hub.WaitFor(() => Equals(hub.Evaluate(b, collector, Phase), "running"));
-        if (collectorClosed) foreach (var page in hub.Pages(b).Where(t => Json.Str(t, "url").StartsWith(collector)))
-          hub.Ui(() => b.Tools.BrowserAsync("Target.closeTarget", new { targetId = Json.Str(page, "id") }));
+        if (collectorClosed) {
+          // Another tab keeps the window, and so the browser, open.
+          hub.Ui(() => b.Tools.BrowserAsync("Target.createTarget", new { url = "about:blank" }));
+          foreach (var page in hub.Pages(b).Where(t => Json.Str(t, "url").StartsWith(collector)))
+            hub.Ui(() => b.Tools.BrowserAsync("Target.closeTarget", new { targetId = Json.Str(page, "id") }));
+        }
         int pid = b.Process.Id;
         hub.Ui(async () => { await hub.Controller.RestartAsync(b.Profile.Id); return true; });
         var again = hub.Live("甲");
@@ -119,15 +123,17 @@ namespace CollectorHub.Tests {
     }
 
     [Fact]
-    public void OpenCollectorReusesItsTabAndOpenSiteAddsOne() {
+    public void OpenSiteAddsATabAndOpenCollectorBringsItsTabForward() {
       using (var hub = new Hub("甲")) {
-        var b = hub.Live("甲"); int pages = hub.Pages(b).Length;
-        hub.Ui(async () => { await hub.Controller.OpenCollectorAsync(); return true; });
-        Assert.Equal(pages, hub.Pages(b).Length);
-        Assert.Equal("采集工作台", hub.Evaluate(b, hub.Controller.CollectorUrl, "document.title"));
+        var b = hub.Live("甲"); int pages = hub.Pages(b).Length; string collector = hub.Controller.CollectorUrl;
         hub.Ui(async () => { await hub.Controller.OpenSiteAsync(); return true; });
         Assert.Equal(pages + 1, hub.Pages(b).Length);
-        Assert.Contains(hub.Pages(b), t => Json.Str(t, "url").StartsWith("https://www.douyin.com/"));
+        Hub.WaitFor(() => hub.Pages(b).Any(t => Json.Str(t, "url").StartsWith("https://www.douyin.com/")));
+        Hub.WaitFor(() => Equals(hub.Evaluate(b, collector, "document.visibilityState"), "hidden"));
+        hub.Ui(async () => { await hub.Controller.OpenCollectorAsync(); return true; });
+        Assert.Equal(pages + 1, hub.Pages(b).Length);
+        Hub.WaitFor(() => Equals(hub.Evaluate(b, collector, "document.visibilityState"), "visible"));
+        Assert.Equal("采集工作台", hub.Evaluate(b, collector, "document.title"));
       }
     }
 
