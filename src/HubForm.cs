@@ -18,7 +18,7 @@ namespace CollectorHub {
   readonly Panel host=new Panel{Dock=DockStyle.Fill,BackColor=Color.White};
   readonly Label status=new Label{Dock=DockStyle.Bottom,Height=24,TextAlign=ContentAlignment.MiddleLeft};
   readonly Button cycle;
-  bool updating,closed;
+  bool updating;
   /// <summary>
   /// The controller's start-up, begun when the form is first shown.
   /// </summary>
@@ -50,8 +50,8 @@ namespace CollectorHub {
   /// posted so that it never runs inside the close that was cancelled.
   /// </summary>
   protected override async void OnFormClosing(FormClosingEventArgs e){
-   base.OnFormClosing(e);if(closed)return;
-   e.Cancel=true;closed=true;
+   base.OnFormClosing(e);if(controller.IsStopping)return;
+   e.Cancel=true;
    try{await controller.ShutdownAsync();}catch(Exception ex){controller.Log("shutdown "+ex.Message);}
    ShowWarning();BeginInvoke((Action)Close);
   }
