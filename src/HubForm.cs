@@ -30,14 +30,14 @@ namespace CollectorHub {
    var side=new Panel{Dock=DockStyle.Left,Width=240};side.Controls.Add(list);side.Controls.Add(buttons);
    Controls.Add(host);Controls.Add(side);Controls.Add(status);
    AddButton(buttons,"添加浏览器",async delegate{string name=Ask("添加浏览器","浏览器名称：","浏览器 "+(controller.Profiles.Count+1));if(name!=null)await controller.AddAsync(name);});
-   AddButton(buttons,"重命名",async delegate{var p=Selected();string name=p==null?null:Ask("重命名","新的名称：",p.Name);if(name!=null)controller.Rename(p.Id,name);await Task.FromResult(0);});
+   AddButton(buttons,"重命名",delegate{var p=Selected();string name=p==null?null:Ask("重命名","新的名称：",p.Name);if(name!=null)controller.Rename(p.Id,name);return Task.FromResult(0);});
    AddButton(buttons,"重启浏览器",async delegate{var p=Selected();if(p!=null){await controller.RestartAsync(p.Id);ShowWarning();}});
    AddButton(buttons,"移除浏览器",async delegate{var p=Selected();if(p!=null&&MessageBox.Show(this,"移除“"+p.Name+"”？登录与数据会保留，可在“恢复浏览器”中找回。","移除浏览器",MessageBoxButtons.OKCancel)==DialogResult.OK){await controller.RemoveAsync(p.Id);ShowWarning();}});
    AddButton(buttons,"恢复浏览器",async delegate{var p=Choose();if(p!=null)await controller.RestoreAsync(p.Id);});
-   cycle=AddButton(buttons,"下一个子窗口",async delegate{controller.CycleSubwindow();await Task.FromResult(0);});
+   cycle=AddButton(buttons,"下一个子窗口",delegate{controller.CycleSubwindow();return Task.FromResult(0);});
    AddButton(buttons,"打开采集插件",async delegate{await controller.OpenCollectorAsync();});
    AddButton(buttons,"打开抖音",async delegate{await controller.OpenSiteAsync();});
-   AddButton(buttons,"导出设置",async delegate{ExportSettings();await Task.FromResult(0);});
+   AddButton(buttons,"导出设置",delegate{ExportSettings();return Task.FromResult(0);});
    AddButton(buttons,"一键导出全部",async delegate{var result=await controller.ExportAllAsync();MessageBox.Show(this,result.Summary+Environment.NewLine+"保存位置："+result.DirectoryPath,"导出完成");});
    list.SelectedIndexChanged+=delegate{var p=Selected();if(!updating&&p!=null&&p.Id!=controller.Config.ActiveId)controller.Activate(p.Id);};
    controller.SetHost(host);

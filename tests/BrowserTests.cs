@@ -25,7 +25,12 @@ namespace CollectorHub.Tests {
     readonly TaskCompletionSource<bool> closed = new TaskCompletionSource<bool>();
     static WindowsFormsSynchronizationContext StartUi() {
       WindowsFormsSynchronizationContext context = null; var ready = new ManualResetEventSlim();
-      var thread = new Thread(() => { Application.EnableVisualStyles(); context = new WindowsFormsSynchronizationContext(); ready.Set(); Application.Run(); }) { IsBackground = true };
+      // The context is the thread's own, as under a form's message loop, so that awaits in a job come
+      // back to this thread.
+      var thread = new Thread(() => {
+        Application.EnableVisualStyles(); context = new WindowsFormsSynchronizationContext();
+        SynchronizationContext.SetSynchronizationContext(context); ready.Set(); Application.Run();
+      }) { IsBackground = true };
       thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.Wait();
       return context;
     }
@@ -35,6 +40,8 @@ namespace CollectorHub.Tests {
         form = new HubForm(Controller); form.FormClosed += delegate { closed.SetResult(true); }; form.Show();
         await form.Initialization;
         foreach (var name in names) await Controller.AddAsync(name);
+        // A browser that did not start is reported with the controller's status line.
+        if (Controller.Profiles.Any(p => Controller.GetStatus(p.Id) != "运行中 · 插件就绪")) throw new InvalidOperationException(Controller.StatusText);
         return true;
       });
     }
@@ -63,7 +70,7 @@ namespace CollectorHub.Tests {
 
   public class BrowserTests {
     const string Ready = "运行中 · 插件就绪";
-    const string Phase = "chrome.storage.local.get('douyinCollectorTask').then(x=>x.douyinCollectorTask.phase)";
+    const string Phase = "chrome.storage.local.get('douyinCollectorTask').then(x=>x.douyinCollectorTask&&x.douyinCollectorTask.phase)";
 
     [Theory]
     [InlineData(false)]
