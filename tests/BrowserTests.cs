@@ -41,7 +41,7 @@ namespace CollectorHub.Tests {
         await form.Initialization;
         foreach (var name in names) await Controller.AddAsync(name);
         // A browser that did not start is reported with the controller's status line.
-        if (Controller.Profiles.Any(p => Controller.GetStatus(p.Id) != "运行中 · 插件就绪")) throw new InvalidOperationException(Controller.StatusText);
+        if (Controller.Profiles.Any(p => Controller.GetStatus(p.Id) != BrowserTests.Ready)) throw new InvalidOperationException(Controller.StatusText);
         return true;
       });
     }
@@ -69,7 +69,7 @@ namespace CollectorHub.Tests {
   }
 
   public class BrowserTests {
-    const string Ready = "运行中 · 插件就绪";
+    internal const string Ready = "运行中 · 插件就绪";
     const string Phase = "chrome.storage.local.get('douyinCollectorTask').then(x=>x.douyinCollectorTask&&x.douyinCollectorTask.phase)";
 
     [Theory]
