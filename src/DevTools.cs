@@ -18,7 +18,7 @@ internal sealed class DevTools{internal readonly int Port;internal DevTools(int 
   // Aborting the request when the 6000 ms token fires bounds the whole asynchronous call,
   // including reading the body.
   using(var cancel=new CancellationTokenSource(6000))using(cancel.Token.Register(req.Abort)){
-   using(var res=await req.GetResponseAsync()){using(var stream=new StreamReader(res.GetResponseStream()))return await stream.ReadToEndAsync();}}}
+   using(var res=await req.GetResponseAsync()){using(var reader=new StreamReader(res.GetResponseStream()))return await reader.ReadToEndAsync();}}}
  internal async Task<Dictionary<string,object>[]> TargetsAsync() {return Json.Read<Dictionary<string,object>[]>(await GetAsync("/json/list"));}
  internal async Task<Dictionary<string,object>> BrowserAsync(string method,object args) {var meta=Json.Object(await GetAsync("/json/version"));return await CallAsync(Json.Str(meta,"webSocketDebuggerUrl"),method,args);}
  /// <summary>

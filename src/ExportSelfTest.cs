@@ -96,7 +96,7 @@ namespace CollectorHub {
       await Task.Delay(300);
       // Copies the screen area under the form, so any window covering it is captured too.
       using (var bitmap = new System.Drawing.Bitmap(form.Width, form.Height))
-      using (var gg = System.Drawing.Graphics.FromImage(bitmap)) { gg.CopyFromScreen(form.Location, System.Drawing.Point.Empty, form.Size); bitmap.Save(Path.Combine(output, "export-workbench.png"), System.Drawing.Imaging.ImageFormat.Png); }
+      using (var graphics = System.Drawing.Graphics.FromImage(bitmap)) { graphics.CopyFromScreen(form.Location, System.Drawing.Point.Empty, form.Size); bitmap.Save(Path.Combine(output, "export-workbench.png"), System.Drawing.Imaging.ImageFormat.Png); }
     }
     private static void Check(bool condition, string name, List<string> checks) {
       // Throws on the first false condition, so checks holds only passed names, in run order.
