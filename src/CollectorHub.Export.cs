@@ -189,8 +189,7 @@ namespace CollectorHub
             if (selected.Contains("csv")) names.Add("采集数据_" + stamp + ".csv");
             if (selected.Contains("json")) names.Add("采集数据_" + stamp + ".json");
             if (selected.Contains("txt")) names.Add("MS_SEC_UID_" + stamp + ".txt");
-            const string reportName = "导出报告_{0}.json";
-            string reportFile = string.Format(CultureInfo.InvariantCulture, reportName, stamp);
+            string reportFile = "导出报告_" + stamp + ".json";
             names.Add(reportFile);
             int emptySnapshotCount = snapshots.Count(s => s.RecordCount == 0);
             string summary = (partial ? "部分成功：" : "导出完成：") +

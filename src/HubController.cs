@@ -501,8 +501,7 @@ namespace CollectorHub {
    if(length<0)throw new InvalidDataException("导出长度无效。");
    var text=new StringBuilder();
    for(int offset=0;offset<length;offset+=262144){
-    string q=Json.Write(token);string p=Json.Write(part);
-    var value=await tools.EvaluateAsync(page,"HubExport.chunk("+q+","+p+","+offset+",262144)");
+    var value=await tools.EvaluateAsync(page,"HubExport.chunk("+Json.Write(token)+","+Json.Write(part)+","+offset+",262144)");
     string encoded=Convert.ToString(value);
     // Each slice must be exactly the expected length, so a short or changed part is rejected
     // rather than joined incomplete.
